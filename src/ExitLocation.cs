@@ -56,7 +56,7 @@ internal static class ExitLocation
     {
         var ip = json.GetProperty("ip").GetString();
         var country = CountryProfiles.Normalize(json.GetProperty("country_code").GetString() ?? "");
-        var countryName = json.GetProperty("Country").GetString();
+        var countryName = json.GetProperty("country").GetString();
         // The address must parse and belong to the requested family, and the country must be
         // exactly two ASCII letters; anything else is thrown and reported as a failed check.
         if (!IPAddress.TryParse(ip, out var address) ||

@@ -7,7 +7,7 @@ namespace WelriRix.Tests;
 public class ExitCheckTests
 {
     private static ExitAddress Answer(string family, string ip, string country, bool connected = true) =>
-        ExitLocation.Parse(family, JsonDocument.Parse($$"""{"ip":"{{ip}}","country_code":" {{country}}","Country":"Landet","connected":{{(connected ? "true" : "false")}}}""").RootElement);
+        ExitLocation.Parse(family, JsonDocument.Parse($$"""{"ip":"{{ip}}","country_code":" {{country}}","country":"Landet","connected":{{(connected ? "true" : "false")}}}""").RootElement);
 
     private static string Describe(params ExitAddress[] addresses) => ExitLocation.Describe(new ExitResult(DateTimeOffset.UtcNow, addresses), "SE", "Sverige");
 
