@@ -14,7 +14,7 @@ internal static class ServiceStopAccess
         RawAcl acl = descriptor.DiscretionaryAcl ?? throw new InvalidOperationException("Missing service ACL");
         // 0x00020024 is the combined mask this method grants; an allow rule that already holds
         // every bit of it counts as present, so repeated runs add no duplicate.
-        bool present = acl.Cast<GenericAce>().OfType<CommonAce>().Any(a => a.AceQualifier == AceQualifier.AccessAllowed && a.SecurityIdentifier == sid && (a.AccessMask & 0x00020024) == 0x00020024);
+        bool present = acl.OfType<CommonAce>().Any(a => a.AceQualifier == AceQualifier.AccessAllowed && a.SecurityIdentifier == sid && (a.AccessMask & 0x00020024) == 0x00020024);
         // The new rule goes at the end of the list, after the existing rules.
         if (!present) acl.InsertAce(acl.Count, new CommonAce(AceFlags.None, AceQualifier.AccessAllowed, 0x00020024, sid, false, null));
         return descriptor.GetSddlForm(AccessControlSections.All);
