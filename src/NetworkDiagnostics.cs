@@ -35,7 +35,7 @@ internal static class NetworkDiagnostics
             Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             try { await process.WaitForExitAsync(timeout.Token); } catch { process.Kill(true); throw; }
-            string text = await output, ignoredError = await error;
+            string text = await output; await error;
             if (process.ExitCode != 0) throw new IOException();
             var vpnIndexes = new HashSet<int>(); try { vpnIndexes.Add(vpn.GetIPProperties().GetIPv4Properties().Index); } catch { } try { vpnIndexes.Add(vpn.GetIPProperties().GetIPv6Properties().Index); } catch { }
             using var json = JsonDocument.Parse(text);
