@@ -16,10 +16,9 @@ internal static class ExitLocation
     {
         // Both families are queried at once; each Read catches its own failures, so WhenAll never
         // throws and one family failing leaves the other's result intact.
-        var tasks = new[] {
+        var addresses = await Task.WhenAll(
             Read("IPv4", "https://ipv4-only.api.5july.net/1.0/ipcheck", cancellation),
-            Read("IPv6", "https://ipv6-only.api.5july.net/1.0/ipcheck", cancellation)};
-        var addresses = await Task.WhenAll(tasks);
+            Read("IPv6", "https://ipv6-only.api.5july.net/1.0/ipcheck", cancellation));
         return new ExitResult(DateTimeOffset.UtcNow, addresses);
     }
 
